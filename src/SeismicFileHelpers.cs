@@ -1,0 +1,39 @@
+using Seismic.Core;
+
+namespace Seismic.Files;
+
+/// <summary>
+/// Provides helpers functionality.
+/// </summary>
+internal static class SeismicFileHelpers
+{
+    /// <summary>
+    /// Populates the trace metrics.
+    /// </summary>
+    /// <param name="trace">The trace.</param>
+    public static void PopulateTraceMetrics(Trace trace)
+    {
+        trace.CalculateRms();
+        // HasData is set to true for every trace that passes through here, even when all of its
+        // samples are zero.
+        var peakAmplitude = trace.FindMaxAbsolute();
+        trace.HasData = true;
+
+        // An existing RawAmplitude is kept, and a trace with zero peak leaves RawAmplitude
+        // unchanged.
+        if (trace.RawAmplitude > 0 || peakAmplitude <= 0)
+        {
+            return;
+        }
+
+        // Gain is undone as 2 raised to the power GainDb/6, so 12 dB gives a factor of 4; a GainDb
+        // of 0 or below counts as a factor of 1.
+        var gainFactor = trace.GainDb <= 0 ? 1.0 : Math.Pow(2.0, trace.GainDb / 6.0);
+        // The scaled amplitude is clamped to the range of uint before it is cast, so a very large
+        // value cannot overflow.
+        var restoredScale = (peakAmplitude * gainFactor * 8_388_607.0) / 3.58;
+        trace.RawAmplitude = restoredScale <= 0
+            ? 0u
+            : (uint)Math.Min(uint.MaxValue, Math.Round(restoredScale));
+    }
+}
