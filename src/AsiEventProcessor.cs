@@ -158,8 +158,9 @@ public sealed class AsiEventProcessor
 		// For source events the unit id comes from SourceType, not from a receiver.
 		AddShot(result, shot.SourceType, location, shot, recordLengthMs, isSource: true);
 
-		// Removes the milliseconds, so 12:00:05.750 gives a window from 12:00:03 to 12:00:07.
-		DateTime sharp = realShotDateTime.AddMilliseconds(-realShotDateTime.Millisecond);
+		// Removes the whole fraction of a second, so 12:00:05.750250 gives a window from 12:00:03
+		// to 12:00:07.
+		DateTime sharp = realShotDateTime.AddTicks(-(realShotDateTime.Ticks % TimeSpan.TicksPerSecond));
 		result.SifShots.Add(new SifShotWindow
 		{
 			RealShotDateTime = realShotDateTime,

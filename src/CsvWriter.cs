@@ -43,18 +43,14 @@ public sealed class CsvWriter
 		}
 		writer.WriteLine(header.ToString());
 
-		// Integer division, so rates that don't divide 1000 drift. For example, 300 Hz gives 3 ms
-		// per sample instead of about 3.33 ms. Rates above 1000 give 0 ms, so every row has the
-		// same timestamp.
-		int intervalMs = 1000 / record.SampleRate;
-		DateTime currentTime = record.TriggerTime.DateTime;
+		DateTime triggerTime = record.TriggerTime.DateTime;
 		StringBuilder row = new(traces.Count * 20 + 30);
 
 		for (int sample = 0; sample < record.Samples; sample++)
 		{
-			// The time advances before the row is written, so the first row is one interval after
-			// the trigger.
-			currentTime = currentTime.AddMilliseconds(intervalMs);
+			// Each row's time comes from its index, so it does not drift; the first row is one
+			// interval after the trigger.
+			DateTime currentTime = triggerTime.AddTicks((sample + 1) * TimeSpan.TicksPerSecond / record.SampleRate);
 			row.Clear();
 			row.Append(currentTime.ToString("yy'/'MM'/'dd HH':'mm':'ss'.'fff", CultureInfo.InvariantCulture));
 

@@ -184,9 +184,8 @@ public sealed class SegyWriter
         // Seismic-specific values
         WriteInt16BigEndian(traceHeader, 104, (short)(trace.PretriggerSeconds * 1000)); // Lag time
         WriteInt16BigEndian(traceHeader, 212, (short)trace.DaqNumber); // DAQ card number
-        // Offset 24 holds DaqChannelNumber, but SegyReader reads this offset into ChannelNumber,
-        // so the two only round-trip when they are equal.
-        WriteInt32BigEndian(traceHeader, 24, trace.DaqChannelNumber + 1); // Physical channel number
+        // SegyReader reads this offset back into ChannelNumber.
+        WriteInt32BigEndian(traceHeader, 24, trace.ChannelNumber + 1); // Trace number within the ensemble
 
         // Coordinate units and scaler
         WriteInt16BigEndian(traceHeader, 88, 1); // Coordinate units
