@@ -28,12 +28,8 @@ public sealed class SegdRecordReader
 
     private static ShotRecord Parse(byte[] data)
     {
-        if (data.Length < BlockSize)
-        {
-            throw new InvalidDataException("Invalid SEG-D file: missing general header.");
-        }
-
-        int generalHeaderBlocks = 1 + (data[11] >> 4);
+        // The high nibble of byte 11 counts the general header blocks after the first.
+        int generalHeaderBlocks = data.Length < BlockSize ? 1 : 1 + (data[11] >> 4);
         if (data.Length < generalHeaderBlocks * BlockSize)
         {
             throw new InvalidDataException("Invalid SEG-D file: missing general header.");
