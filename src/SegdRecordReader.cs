@@ -43,6 +43,8 @@ public sealed class SegdRecordReader
             throw new InvalidDataException($"Unsupported SEG-D sample format code {formatCode}.");
         }
 
+        int bytesPerSample = formatCode == 8036 ? 3 : 4;
+
         // The day of year is the low nibble of byte 11 followed by the two digits of byte 12.
         int dayOfYear = (data[11] & 0x0F) * 100 + ReadBcd(data, 12, 2);
         DateTime triggerTime = new DateTime(2000 + ReadBcd(data, 10, 2), 1, 1, 0, 0, 0, DateTimeKind.Utc)
@@ -101,7 +103,6 @@ public sealed class SegdRecordReader
                 sampleCount = Math.Max(0, (int)Math.Round(lengthMs * sampleRate / 1000.0));
             }
 
-            int bytesPerSample = formatCode == 8036 ? 3 : 4;
             // A trace whose data runs past the end of the file ends the read; earlier traces stay.
             if (position + (long)sampleCount * bytesPerSample > data.Length)
             {
