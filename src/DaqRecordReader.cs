@@ -306,13 +306,7 @@ public sealed class DaqRecordReader
     private static int GainToDb(int gain)
     {
         if (gain <= 1) return 0;
-        int db = 0;
-        while (gain > 1)
-        {
-            gain /= 2;
-            db += 6;
-        }
-        return db;
+        return (int)Math.Round(20 * Math.Log10(gain));
     }
 
     private static int DecodePackedSigned24(byte[] buffer, int offset)

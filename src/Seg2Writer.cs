@@ -132,7 +132,7 @@ public sealed class Seg2Writer
     private static List<KeyValuePair<string, string>> BuildFileDescriptorKeywords(ShotRecord record)
     {
         record.TriggerTime.DecodeDate(out var year, out var month, out var day);
-        record.TriggerTime.DecodeTime(out var hour, out var minute, out var second, out var millisecond);
+        record.TriggerTime.DecodeTime(out var hour, out var minute, out var second, out var microsecond);
         // The invariant culture gives English month abbreviations such as "JAN", whatever the
         // machine locale.
         var monthName = CultureInfo.InvariantCulture.DateTimeFormat.GetAbbreviatedMonthName(month).ToUpperInvariant();
@@ -151,7 +151,7 @@ public sealed class Seg2Writer
                 hour,
                 minute,
                 second,
-                millisecond)),
+                microsecond)),
             new("INSTRUMENT", "SAMPLE_DEVICES_INC"),
             new("TRACE_SORT", "AS_ACQUIRED"),
             new("UNITS", "NONE"),

@@ -58,24 +58,24 @@ public sealed class SegyWriter
     {
         var header = new System.Text.StringBuilder();
 
-        // SEG-Y text header format - 40 lines of 80 characters each
-        header.AppendLine("C 1 CLIENT: DORDENIX Seismic Data Acquisition System".PadRight(80));
-        header.AppendLine($"C 2 SHOT ID: {record.Ffid}".PadRight(80));
-        header.AppendLine($"C 3 DATE: {record.TriggerTime.GetDateString()} TIME: {record.TriggerTime.GetTimeStringUsec()}".PadRight(80));
-        header.AppendLine($"C 4 SAMPLE RATE: {record.SampleRate} Hz".PadRight(80));
-        header.AppendLine($"C 5 SAMPLES PER TRACE: {record.Samples}".PadRight(80));
-        header.AppendLine($"C 6 TRACE COUNT: {record.NonEmptyTraces}".PadRight(80));
-        header.AppendLine("C 7 ".PadRight(80));
+        // SEG-Y text header format - 40 cards of 80 characters each, with no line breaks
+        header.Append("C 1 CLIENT: DORDENIX Seismic Data Acquisition System".PadRight(80));
+        header.Append($"C 2 SHOT ID: {record.Ffid}".PadRight(80));
+        header.Append($"C 3 DATE: {record.TriggerTime.GetDateString()} TIME: {record.TriggerTime.GetTimeStringUsec()}".PadRight(80));
+        header.Append($"C 4 SAMPLE RATE: {record.SampleRate} Hz".PadRight(80));
+        header.Append($"C 5 SAMPLES PER TRACE: {record.Samples}".PadRight(80));
+        header.Append($"C 6 TRACE COUNT: {record.NonEmptyTraces}".PadRight(80));
+        header.Append("C 7 ".PadRight(80));
         var dataFormat = "IEEE 32-BIT FLOATING POINT";
-        header.AppendLine($"C 8 DATA FORMAT: {dataFormat}".PadRight(80));
-        header.AppendLine("C 9 ".PadRight(80));
-        header.AppendLine("C10 CREATED BY: DORDENIX".PadRight(80));
-        header.AppendLine($"C11 CREATED ON: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC".PadRight(80));
+        header.Append($"C 8 DATA FORMAT: {dataFormat}".PadRight(80));
+        header.Append("C 9 ".PadRight(80));
+        header.Append("C10 CREATED BY: DORDENIX".PadRight(80));
+        header.Append($"C11 CREATED ON: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC".PadRight(80));
 
         // Fill remaining lines (12-40) with blank lines
         for (var lineNum = 12; lineNum <= 40; lineNum++)
         {
-            header.AppendLine($"C{lineNum,2} ".PadRight(80));
+            header.Append($"C{lineNum,2} ".PadRight(80));
         }
 
         var headerText = header.ToString();

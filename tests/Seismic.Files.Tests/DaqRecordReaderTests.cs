@@ -21,6 +21,10 @@ public sealed class DaqRecordReaderTests : IDisposable
         Assert.Equal([1048576 * (volt / 4), -1048576 * (volt / 4)], record.Traces[0].Samples);
         Assert.Equal([4096 * volt, -1 * volt], record.Traces[1].Samples);
         Assert.Equal([(0, 7, 12), (1, 7, 0)], record.Traces.Select(trace => (trace.ChannelNumber, trace.DaqNumber, trace.GainDb)));
+
+        // Gain code 2 is x10, which is 20 dB.
+        ShotRecord tenfold = await LoadAsync([.. DataStartBlock(secondGainCode: 2), .. DataBlock()]);
+        Assert.Equal(20, tenfold.Traces[1].GainDb);
     }
 
     [Fact]
@@ -38,10 +42,10 @@ public sealed class DaqRecordReaderTests : IDisposable
     }
 
     /// <summary>
-    /// DAQ 7, record 42, two channels of two samples at 500 Hz, gain codes 5 (x4) and 1, trigger
-    /// at 2026-03-01 12:00:05 plus 25 ms.
+    /// DAQ 7, record 42, two channels of two samples at 500 Hz, gain codes 5 (x4) and 1 unless
+    /// given, trigger at 2026-03-01 12:00:05 plus 25 ms.
     /// </summary>
-    private static byte[] DataStartBlock()
+    private static byte[] DataStartBlock(ushort secondGainCode = 1)
     {
         byte[] block = new byte[512];
         Span<byte> packet = block.AsSpan(2);
@@ -54,7 +58,7 @@ public sealed class DaqRecordReaderTests : IDisposable
         BinaryPrimitives.WriteUInt16BigEndian(packet[42..], 32);
         BinaryPrimitives.WriteUInt32BigEndian(packet[44..], 2);
         BinaryPrimitives.WriteUInt16BigEndian(packet[62..], 5);
-        BinaryPrimitives.WriteUInt16BigEndian(packet[64..], 1);
+        BinaryPrimitives.WriteUInt16BigEndian(packet[64..], secondGainCode);
         BinaryPrimitives.WriteUInt32LittleEndian(packet[490..], 25_000_000);
         (packet[494], packet[495], packet[496], packet[497], packet[498]) = (5, 0, 12, 1, 3);
         BinaryPrimitives.WriteUInt16LittleEndian(packet[499..], 2026);

@@ -37,6 +37,12 @@ public sealed class RecordFileTests : IDisposable
         Assert.Equal(
             [(0, 10, 101, record.Traces[0].Samples), (1, 11, 102, record.Traces[2].Samples)],
             loaded.Traces.Select(trace => (trace.ChannelNumber, trace.LineNumber, trace.StationNumber, trace.Samples)));
+        if (format == SeismicFileFormat.Segy)
+        {
+            // The SEG-Y text header is 40 cards of 80 characters with no line breaks between them.
+            string text = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 3200);
+            Assert.Equal(Enumerable.Range(1, 40).Select(card => $"C{card,2} "), Enumerable.Range(0, 40).Select(card => text.Substring(card * 80, 4)));
+        }
     }
 
     [Theory]
