@@ -130,16 +130,16 @@ public sealed class DaqRecordReader
             auxChannels = ReadUInt16Reversed(data, offset + 54);
         }
 
-        ushort[] dummyGainWords = Array.Empty<ushort>();
-        double[] dummyCalibs = Array.Empty<double>();
+        ushort[] gainWords = Array.Empty<ushort>();
+        double[] calibs = Array.Empty<double>();
 
         if (packetSize >= 110 && channelCount > 0)
         {
             int gainCount = Math.Min(channelCount, 24);
-            dummyGainWords = new ushort[gainCount];
+            gainWords = new ushort[gainCount];
             for (int i = 0; i < gainCount; i++)
             {
-                dummyGainWords[i] = ReadUInt16Reversed(data, offset + 62 + i * 2);
+                gainWords[i] = ReadUInt16Reversed(data, offset + 62 + i * 2);
             }
         }
 
@@ -147,11 +147,11 @@ public sealed class DaqRecordReader
         if (packetSize >= 278 && channelCount > 0)
         {
             int calibCount = Math.Min(channelCount, 24);
-            dummyCalibs = new double[calibCount];
+            calibs = new double[calibCount];
             for (int i = 0; i < calibCount; i++)
             {
                 int microvolt = BitConverter.ToInt32(data, offset + 182 + i * 4);
-                dummyCalibs[i] = microvolt * 1E-6;
+                calibs[i] = microvolt * 1E-6;
             }
         }
 
@@ -202,19 +202,19 @@ public sealed class DaqRecordReader
 
         if (channelCount > 0)
         {
-            var activeIdList = new System.Collections.Generic.List<int>();
-            var gainList = new System.Collections.Generic.List<int>();
-            var calibList = new System.Collections.Generic.List<double>();
+            var activeIdList = new List<int>();
+            var gainList = new List<int>();
+            var calibList = new List<double>();
 
-            if (dummyGainWords.Length > 0 && channelCount <= 24)
+            if (gainWords.Length > 0 && channelCount <= 24)
             {
-                for (int i = 0; i < dummyGainWords.Length; i++)
+                for (int i = 0; i < gainWords.Length; i++)
                 {
-                    if (dummyGainWords[i] != 0)
+                    if (gainWords[i] != 0)
                     {
                         activeIdList.Add(i);
-                        gainList.Add(DecodeGain((byte)dummyGainWords[i]));
-                        calibList.Add(i < dummyCalibs.Length ? dummyCalibs[i] : 0.0);
+                        gainList.Add(DecodeGain((byte)gainWords[i]));
+                        calibList.Add(i < calibs.Length ? calibs[i] : 0.0);
                     }
                 }
             }
@@ -233,15 +233,15 @@ public sealed class DaqRecordReader
                 parsedCalibs = new double[activeChannels];
                 for (int i = 0; i < activeChannels; i++)
                 {
-                    int gainCode = 1;
-                    if (i < dummyGainWords.Length && dummyGainWords[i] > 0)
+                    int gain = 1;
+                    if (i < gainWords.Length && gainWords[i] > 0)
                     {
-                        gainCode = DecodeGain((byte)dummyGainWords[i]);
+                        gain = DecodeGain((byte)gainWords[i]);
                     }
-                    parsedGains[i] = gainCode;
-                    if (i < dummyCalibs.Length)
+                    parsedGains[i] = gain;
+                    if (i < calibs.Length)
                     {
-                        parsedCalibs[i] = dummyCalibs[i];
+                        parsedCalibs[i] = calibs[i];
                     }
                 }
             }
@@ -253,7 +253,7 @@ public sealed class DaqRecordReader
             samples: samples,
             channelCount: activeChannels,
             sampleRate: sampleRate,
-            triggerDelaySamples: (int)auxChannels,
+            triggerDelaySamples: auxChannels,
             gpsString: gpsString,
             shotId: shotId,
             shotDate: shotDate,
@@ -640,19 +640,19 @@ public sealed class DaqRecordReader
 
         private void ProcessAuxData(byte[] auxData)
         {
-            int idxMax = -1;
+            int markerIndex = -1;
             for (int i = 0; i < auxData.Length - 6; i++)
             {
                 if (auxData[i] == 0x52 && auxData[i + 1] == 0x53 && auxData[i + 4] == 0x00 && auxData[i + 5] == 0x01)
                 {
-                    idxMax = i;
+                    markerIndex = i;
                     break;
                 }
             }
 
-            if (idxMax >= 0 && idxMax < auxData.Length - 34)
+            if (markerIndex >= 0 && markerIndex < auxData.Length - 34)
             {
-                int timeIdx = idxMax + 10;
+                int timeIdx = markerIndex + 10;
                 if (auxData.Length >= timeIdx + 12)
                 {
                     LineNumber = (int)ReadUInt32BigEndian(auxData, timeIdx);
