@@ -123,7 +123,7 @@ public sealed class Seg2Writer
         PadToBoundary(writer);
         // This is the data bytes measured from the end of the descriptor. For example, 1000 float
         // samples give 4000 bytes.
-        var sampleBytes = checked((uint)(writer.BaseStream.Position - (checked(traceOffset + traceBlockLength))));
+        var sampleBytes = checked((uint)(writer.BaseStream.Position - (traceOffset + traceBlockLength)));
         PatchUInt32(writer, sampleCountPosition, sampleBytes);
 
         return traceOffset;

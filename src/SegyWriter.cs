@@ -66,8 +66,7 @@ public sealed class SegyWriter
         header.Append($"C 5 SAMPLES PER TRACE: {record.Samples}".PadRight(80));
         header.Append($"C 6 TRACE COUNT: {record.NonEmptyTraces}".PadRight(80));
         header.Append("C 7 ".PadRight(80));
-        var dataFormat = "IEEE 32-BIT FLOATING POINT";
-        header.Append($"C 8 DATA FORMAT: {dataFormat}".PadRight(80));
+        header.Append("C 8 DATA FORMAT: IEEE 32-BIT FLOATING POINT".PadRight(80));
         header.Append("C 9 ".PadRight(80));
         header.Append("C10 CREATED BY: DORDENIX".PadRight(80));
         header.Append($"C11 CREATED ON: {DateTime.UtcNow:yyyy-MM-dd HH:mm:ss} UTC".PadRight(80));
