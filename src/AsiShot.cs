@@ -34,8 +34,7 @@ public sealed class AsiShot
 	{
 		// Throws when the stored date parts are out of range, for example Month 0.
 		DateTime dt = new((int)Year, (int)Month, (int)Day, (int)Hour, (int)Minute, (int)Second);
-		// One microsecond is 10 ticks.
-		return dt.AddTicks(Microsecond * 10);
+		return dt.AddTicks(Microsecond * TimeSpan.TicksPerMicrosecond);
 	}
 
 	public void SetShotDateTime(DateTime value)
@@ -48,6 +47,6 @@ public sealed class AsiShot
 		Second = (uint)value.Second;
 		// Precision below a microsecond is dropped, so a round trip through Get and Set can lose
 		// up to 9 ticks.
-		Microsecond = (uint)((value.Ticks % TimeSpan.TicksPerSecond) / 10);
+		Microsecond = (uint)((value.Ticks % TimeSpan.TicksPerSecond) / TimeSpan.TicksPerMicrosecond);
 	}
 }

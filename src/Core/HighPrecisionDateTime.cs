@@ -10,13 +10,12 @@ public readonly struct HighPrecisionDateTime
 {
 	public HighPrecisionDateTime(DateTime dateTime, int microseconds)
 	{
-		// One microsecond is 10 ticks.
-		DateTime = dateTime.AddTicks(microseconds * 10L);
+		DateTime = dateTime.AddTicks(microseconds * TimeSpan.TicksPerMicrosecond);
 	}
 
 	public DateTime DateTime { get; }
 
-	public int Microseconds => (int)(DateTime.Ticks % TimeSpan.TicksPerSecond / 10);
+	public int Microseconds => (int)(DateTime.Ticks % TimeSpan.TicksPerSecond / TimeSpan.TicksPerMicrosecond);
 
 	public static HighPrecisionDateTime UtcNow => new(DateTime.UtcNow, 0);
 
