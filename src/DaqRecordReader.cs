@@ -13,7 +13,7 @@ public sealed class DaqRecordReader
 {
     private const int BlockSize = 512;
     private const int BlockHeaderSize = 2;
-    private const double Daq3MaxAmplitude = 3.58;
+    internal const double Daq3MaxAmplitude = 3.58;
     private const double Daq2MaxAmplitude = 12.5;
     private const double AdcScale = Daq3MaxAmplitude / 8388608.0;
 

@@ -3,7 +3,7 @@ using Seismic.Core;
 namespace Seismic.Files;
 
 /// <summary>
-/// Provides helpers functionality.
+/// Helpers shared by the record readers.
 /// </summary>
 internal static class SeismicFileHelpers
 {
@@ -31,7 +31,7 @@ internal static class SeismicFileHelpers
         var gainFactor = trace.GainDb <= 0 ? 1.0 : Math.Pow(2.0, trace.GainDb / 6.0);
         // The scaled amplitude is clamped to the range of uint before it is cast, so a very large
         // value cannot overflow.
-        var restoredScale = (peakAmplitude * gainFactor * 8_388_607.0) / 3.58;
+        var restoredScale = (peakAmplitude * gainFactor * 8_388_607.0) / DaqRecordReader.Daq3MaxAmplitude;
         trace.RawAmplitude = restoredScale <= 0
             ? 0u
             : (uint)Math.Min(uint.MaxValue, Math.Round(restoredScale));
