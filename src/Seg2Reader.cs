@@ -137,21 +137,7 @@ public sealed class Seg2Reader
             }
         }
 
-        // Shorter traces are zero-padded at the end so every trace has the record's sample count.
-        for (int index = 0; index < record.Traces.Count; index++)
-        {
-            if (record.Traces[index].Samples.Length != record.Samples)
-            {
-                double[] resized = record.Traces[index].Samples;
-                Array.Resize(ref resized, record.Samples);
-                record.Traces[index].Samples = resized;
-            }
-        }
-
-        record.ExpectedChannels = record.Traces.Count;
-        record.IsComplete = record.Traces.Count > 0;
-        // Record length follows samples and rate, e.g. 1000 samples at 500 Hz give 2000 ms.
-        record.RecordLengthMs = record.SampleRate > 0 ? (int)Math.Round(record.Samples * 1000d / record.SampleRate) : 0;
+        SeismicFileHelpers.CompleteRecord(record);
         return record;
     }
 

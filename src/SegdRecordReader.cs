@@ -133,20 +133,7 @@ public sealed class SegdRecordReader
             record.Samples = Math.Max(record.Samples, samples.Length);
         }
 
-        // Shorter traces are zero-padded at the end so every trace has the record's sample count.
-        foreach (Trace trace in record.Traces)
-        {
-            if (trace.Samples.Length != record.Samples)
-            {
-                double[] resized = trace.Samples;
-                Array.Resize(ref resized, record.Samples);
-                trace.Samples = resized;
-            }
-        }
-
-        record.ExpectedChannels = record.Traces.Count;
-        record.IsComplete = record.Traces.Count > 0;
-        record.RecordLengthMs = record.SampleRate > 0 ? (int)Math.Round(record.Samples * 1000d / record.SampleRate) : 0;
+        SeismicFileHelpers.CompleteRecord(record);
         return record;
     }
 

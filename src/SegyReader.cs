@@ -146,22 +146,7 @@ public sealed class SegyReader
             }
         }
 
-        // Every trace is padded with zeros, or truncated, to the longest sample count so that all
-        // traces in the record have the same length.
-        for (var index = 0; index < record.Traces.Count; index++)
-        {
-            if (record.Traces[index].Samples.Length != record.Samples)
-            {
-                var resized = record.Traces[index].Samples;
-                Array.Resize(ref resized, record.Samples);
-                record.Traces[index].Samples = resized;
-            }
-        }
-
-        record.ExpectedChannels = record.Traces.Count;
-        record.IsComplete = record.Traces.Count > 0;
-        // Gives the record length in milliseconds; for example 2000 samples at 4000 Hz is 500 ms.
-        record.RecordLengthMs = record.SampleRate > 0 ? (int)Math.Round(record.Samples * 1000.0 / record.SampleRate) : 0;
+        SeismicFileHelpers.CompleteRecord(record);
         return record;
     }
 

@@ -36,4 +36,28 @@ internal static class SeismicFileHelpers
             ? 0u
             : (uint)Math.Min(uint.MaxValue, Math.Round(restoredScale));
     }
+
+    /// <summary>
+    /// Finishes a record read from a file: every trace is padded with zeros, or truncated, to the
+    /// record's sample count, and the channel count, completeness and record length follow from
+    /// the traces.
+    /// </summary>
+    /// <param name="record">The record.</param>
+    public static void CompleteRecord(ShotRecord record)
+    {
+        for (int index = 0; index < record.Traces.Count; index++)
+        {
+            if (record.Traces[index].Samples.Length != record.Samples)
+            {
+                double[] resized = record.Traces[index].Samples;
+                Array.Resize(ref resized, record.Samples);
+                record.Traces[index].Samples = resized;
+            }
+        }
+
+        record.ExpectedChannels = record.Traces.Count;
+        record.IsComplete = record.Traces.Count > 0;
+        // Record length follows samples and rate, e.g. 1000 samples at 500 Hz give 2000 ms.
+        record.RecordLengthMs = record.SampleRate > 0 ? (int)Math.Round(record.Samples * 1000d / record.SampleRate) : 0;
+    }
 }
